@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 
 using TELTATRO.Agents.Core;
-using TELTATRO.Agents.Models;
 
 namespace TELTATRO.Agents.Drivers.Attachments;
 
