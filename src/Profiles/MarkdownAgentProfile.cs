@@ -109,9 +109,9 @@ namespace TELTATRO.Agents.Drivers.Profiles
         public const string ProfileFileName = "PROFILE.md";
         public const string StartersFileName = "STARTERS.md";
 
-        private readonly TELTATRO.Common.Logging.IErrorLogger _errorLogger;
+        private readonly IErrorLogger _errorLogger;
 
-        public MarkdownAgentProfileQueries(string root, TELTATRO.Common.Logging.IErrorLogger errorLogger)
+        public MarkdownAgentProfileQueries(string root, IErrorLogger errorLogger)
         {
             AgentsFolder = Path.Combine(root, AgentsFolderName);
             _errorLogger = errorLogger;
