@@ -83,8 +83,6 @@ public class AnthropicProvider : IModelProvider
                         // Which model actually served (relevant when an alias was passed
                         // or when the fallback chain took over).
                         string? respModel = msg.TryGetProperty("model", out var mm) ? mm.GetString() : null;
-                        // Model is the id the service reports, which can differ from the one
-                        // requested when an alias or fallback served the request.
                         yield return new ChatChunk { Type = ChatChunkType.Start, TokensIn = toksIn, Model = respModel };
                         break;
                     case "content_block_start":
